@@ -99,7 +99,7 @@ namespace YC_MAV_stock.controller
         #endregion
         #region 数据库
         //服务器|用户名|密码|数据库
-        public static string mod_Connstring = "data source={0};user id={1};password={2};initial catalog={3};Connect Timeout=30;Persist Security Info=True;Current Language=Simplified Chinese;Asynchronous Processing=true;";
+        public static string mod_Connstring = "data source={0};user id={1};password={2};initial catalog={3};Connect Timeout=30;Persist Security Info=True;Current Language=Simplified Chinese;";
         /// <summary>
         /// 账套库连接参数
         /// </summary>
