@@ -48,9 +48,14 @@ def token(kind, body):
     return bytes([kind]) + struct.pack("<H", len(body)) + body
 
 
+def done(kind, status, count):
+    return struct.pack("<BHHQ", kind, status, 0, count)
+
+
 def error(number, text):
-    body = struct.pack("<iBB", number, 1, 16) + struct.pack("<H", len(text.encode("utf-16-le")) // 2)
-    return token(0xAA, body + text.encode("utf-16-le") + b_varchar("sqlserver.py") + b_varchar("") + struct.pack("<i", 1))
+    data = text.encode("utf-16-le")
+    body = struct.pack("<iBBH", number, 1, 16, len(data) // 2) + data
+    return token(0xAA, body + b_varchar("sqlserver.py") + b_varchar("") + struct.pack("<i", 1))
 
 
 def column_type(values):
@@ -159,9 +164,9 @@ class Session:
         out = b""
         for i, (tokens, status, count) in enumerate(parts):
             more = DONE_MORE if rpc or i < len(parts) - 1 else 0
-            out += tokens + struct.pack("<BHHQ", 0xFF if rpc else 0xFD, status | more, 0, count)
+            out += tokens + done(0xFF if rpc else 0xFD, status | more, count)
         if rpc:
-            out += b"\x79" + struct.pack("<i", 0) + struct.pack("<BHHQ", 0xFE, 0, 0, 0)
+            out += b"\x79" + struct.pack("<i", 0) + done(0xFE, 0, 0)
         return out
 
 
@@ -227,7 +232,7 @@ class Handler(socketserver.StreamRequestHandler):
                 self.send(token(0xAD, b"\x01\x74\x00\x00\x04" + b_varchar("Microsoft SQL Server") + bytes([15, 0, 7, 0xD0]))
                           + token(0xE3, b"\x01" + b_varchar(database) + b_varchar("master"))
                           + token(0xE3, b"\x07\x05" + COLLATION + b"\x00")
-                          + struct.pack("<BHHQ", 0xFD, 0, 0, 0))
+                          + done(0xFD, 0, 0))
             elif kind == 0x01:
                 self.send(session.execute(data[struct.unpack_from("<I", data)[0]:].decode("utf-16-le"), {}, False))
             elif kind == 0x03:
@@ -235,9 +240,9 @@ class Handler(socketserver.StreamRequestHandler):
                     sql, params = rpc_call(data)
                     self.send(session.execute(sql, params, True))
                 except SqlError as e:
-                    self.send(error(e.number, str(e)) + struct.pack("<BHHQ", 0xFE, DONE_ERROR, 0, 0))
+                    self.send(error(e.number, str(e)) + done(0xFE, DONE_ERROR, 0))
             elif kind == 0x06:
-                self.send(struct.pack("<BHHQ", 0xFD, 0x20, 0, 0))
+                self.send(done(0xFD, 0x20, 0))
 
 
 if __name__ == "__main__":
