@@ -19,10 +19,11 @@ COLLATION = bytes([0x09, 0x04, 0xD0, 0x00, 0x34])
 TYPES = {"int": b"\x26\x04", "bigint": b"\x26\x08", "float": b"\x6d\x08", "nvarchar": b"\xe7\xff\xff" + COLLATION}
 FORMATS = {"int": "<Bi", "bigint": "<Bq", "float": "<Bd"}
 DONE_MORE, DONE_ERROR, DONE_COUNT = 0x01, 0x02, 0x10
+ALREADY_EXISTS = "There is already an object named '{}' in the database."
 # SQLite's message -> SQL Server's number and text
 ERRORS = [(r"no such table: (?:\w+\.)?(\S+)", 208, "Invalid object name '{}'."),
           (r"no such column: (?:\w+\.)?(\S+)", 207, "Invalid column name '{}'."),
-          (r"(?:table|view) (\S+) already exists", 2714, "There is already an object named '{}' in the database.")]
+          (r"(?:table|view) (\S+) already exists", 2714, ALREADY_EXISTS)]
 
 CREATE = re.compile(r"(?is)\s*create\s+(function|trigger)\s+(\w+)")
 DROP = re.compile(r"(?is)\s*drop\s+(function|trigger)\s+(\w+)\s*$")
@@ -118,7 +119,7 @@ class Session:
         m = CREATE.match(sql)
         if m:
             if self.db.execute("SELECT 1 FROM sysobjects WHERE name=? COLLATE NOCASE", (m[2],)).fetchone():
-                raise SqlError(2714, "There is already an object named '%s' in the database." % m[2])
+                raise SqlError(2714, ALREADY_EXISTS.format(m[2]))
             kind = "TR" if m[1].lower() == "trigger" else "IF" if re.search(r"(?i)\breturns\s+table\b", sql) else "FN"
             self.db.execute("INSERT INTO tsql_objects(name, type, text) VALUES (?, ?, ?)", (m[2], kind, sql))
             parts.append((b"", 0, 0))
