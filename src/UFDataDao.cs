@@ -132,7 +132,7 @@ namespace YC_MAV_stock.controller
         public static int Create_UJ_CurrentStockSelect_fun()
         {
             // Dropping first makes the create repeatable; the drop's result is overwritten by the
-            // create result, or left in r when the create fails.
+            // create result, or by 0 when the create fails.
             int r = 0;
             r = Drop_UJ_CurrentStockSelect_fun();
             using (SqlConnection conn1 = new SqlConnection(new UFDataDao().sqlconstring))
@@ -159,14 +159,15 @@ namespace YC_MAV_stock.controller
                         if (back_value > 100) { back_value = 90; }
                         System.Threading.Thread.Sleep(100);
                     }
-                    // For DDL the affected-row count is normally -1, so r does not show whether
-                    // the object was created; failures reach only the log.
+                    // For DDL the affected-row count is normally -1; a failure returns 0 and its
+                    // error goes to the log.
                     r = cmd.EndExecuteNonQuery(iar);
                     back_value = 100;
                 }
                 catch (Exception err)
                 {
                     baseCls.write_log("创建UJ_CurrentStockSelect_fun函数，错误：" + err.Message);
+                    r = 0;
                 }
             }
             return r;
@@ -261,6 +262,7 @@ namespace YC_MAV_stock.controller
                 catch (Exception err)
                 {
                     baseCls.write_log("创建YC_ST_MAV_stock触发器，错误：" + err.Message);
+                    r = 0;
                 }
             }
             return r;

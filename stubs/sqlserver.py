@@ -5,7 +5,7 @@ Listens on 127.0.0.1 and speaks the TDS 7.4 that Mono's SqlClient speaks, withou
 Each database that a login names is the SQLite file DIR/<name>.db, made on first use. Statements
 run on SQLite as they are, translating only what SQLite lacks: N'...' literals, object_id,
 OBJECTPROPERTY(id, N'IsTrigger'), sysobjects, CREATE/DROP FUNCTION and TRIGGER (recorded with
-their text in sysobjects, not run), IF (EXISTS(select ...)) begin ... end, and ORDER BY the name
+their text in sysobjects, not run; a trigger's table must exist), IF (EXISTS(select ...)) begin ... end, and ORDER BY the name
 of an output column. Python 3 standard library only.
 """
 import argparse
@@ -25,7 +25,7 @@ ERRORS = [(r"no such table: (?:\w+\.)?(\S+)", 208, "Invalid object name '{}'."),
           (r"no such column: (?:\w+\.)?(\S+)", 207, "Invalid column name '{}'."),
           (r"(?:table|view) (\S+) already exists", 2714, ALREADY_EXISTS)]
 
-CREATE = re.compile(r"(?is)\s*create\s+(function|trigger)\s+(\w+)")
+CREATE = re.compile(r"(?is)\s*create\s+(function|trigger)\s+(\w+)(?:\s+on\s+(\w+))?")
 DROP = re.compile(r"(?is)\s*drop\s+(function|trigger)\s+(\w+)\s*$")
 IF_EXISTS = re.compile(r"(?is)\s*if\s*\(\s*exists\s*\((.*)\)\s*\)\s*begin\b(.*)\bend\s*;?\s*$")
 ORDER_BY = re.compile(r"(?is)\s*select\s+(.*?)\s+from\s.*\border\s+by\s+(.*?)\s*$")
@@ -120,6 +120,8 @@ class Session:
         if m:
             if self.db.execute("SELECT 1 FROM sysobjects WHERE name=? COLLATE NOCASE", (m[2],)).fetchone():
                 raise SqlError(2714, ALREADY_EXISTS.format(m[2]))
+            if m[3] and not self.db.execute("SELECT 1 FROM sysobjects WHERE name=? COLLATE NOCASE AND type='U'", (m[3],)).fetchone():
+                raise SqlError(8197, "The object '%s' does not exist or is invalid for this operation." % m[3])
             kind = "TR" if m[1].lower() == "trigger" else "IF" if re.search(r"(?i)\breturns\s+table\b", sql) else "FN"
             self.db.execute("INSERT INTO tsql_objects(name, type, text) VALUES (?, ?, ?)", (m[2], kind, sql))
             parts.append((b"", 0, 0))

@@ -140,11 +140,22 @@ namespace YC_MAV_stock.Tests
         [Fact]
         public void StockTriggerIsCreatedAndDropped()
         {
-            UFDataDao.Create_YC_ST_MAV_stock();
+            Assert.Equal(-1, UFDataDao.Create_YC_ST_MAV_stock());
             Assert.True(UFDataDao.Trigger_isHave("YC_ST_MAV_stock"));
             Assert.False(UFDataDao.Function_isHave("YC_ST_MAV_stock"));
             UFDataDao.Drop_YC_ST_MAV_stock();
             Assert.False(UFDataDao.Trigger_isHave("YC_ST_MAV_stock"));
+            // A database without MaterialAppVouchs refuses the trigger; the create then returns 0.
+            string saved = baseCls.Connstring;
+            baseCls.Connstring = string.Format(baseCls.mod_Connstring, fixture.Address, "sa", "secret", "Empty");
+            try
+            {
+                Assert.Equal(0, UFDataDao.Create_YC_ST_MAV_stock());
+            }
+            finally
+            {
+                baseCls.Connstring = saved;
+            }
         }
     }
 }
