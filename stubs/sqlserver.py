@@ -5,8 +5,8 @@ Listens on 127.0.0.1 and speaks the TDS 7.4 that Mono's SqlClient speaks, withou
 Each database that a login names is the SQLite file DIR/<name>.db, made on first use. Statements
 run on SQLite as they are, translating only what SQLite lacks: N'...' literals, object_id,
 OBJECTPROPERTY(id, N'IsTrigger'), sysobjects, CREATE/DROP FUNCTION and TRIGGER (recorded with
-their text in sysobjects, not run; a trigger's table must exist), IF (EXISTS(select ...)) begin ... end, and ORDER BY the name
-of an output column. Python 3 standard library only.
+their text in sysobjects, not run; a trigger's table must exist), IF (EXISTS(select ...))
+begin ... end, and ORDER BY the name of an output column. Python 3 standard library only.
 """
 import argparse
 import os
