@@ -82,14 +82,13 @@ namespace YC_MAV_stock.controller
             {
                 Directory.CreateDirectory(path);
             }
-            string path1 = DateTime.Now.ToString("【HH:mm:ss:ffff】【清除工具】");
-            msg = path1 + msg;
+            msg = DateTime.Now.ToString("【HH:mm:ss:ffff】【清除工具】") + msg;
             // One file per calendar day, for example log\20240105.log; appending keeps earlier
             // entries of the same day.
-            string path2 = path + DateTime.Now.ToString("yyyyMMdd") + ".log";
+            string logfile = path + DateTime.Now.ToString("yyyyMMdd") + ".log";
             // The writer is opened and closed on every call, so concurrent callers can collide on
             // the file; an exception here is not caught.
-            using (StreamWriter outfile = new StreamWriter(path2, true))
+            using (StreamWriter outfile = new StreamWriter(logfile, true))
             {
                 outfile.WriteLine(msg);
                 outfile.Flush();
